@@ -194,7 +194,7 @@ public class PathControlElrovia : MonoBehaviour {
         
         // Delay between starting bots at random points
 
-        while (autoSpawn && numBots <= maxBots) {
+        while (autoSpawn && numBots < maxBots) {
             SpawnSeeker();
             numBots++;
             yield return new WaitForSeconds(autoSpawnDelay);
@@ -259,8 +259,8 @@ public class PathControlElrovia : MonoBehaviour {
             nextSeeker = (PathSeekerElrovia)seekers[index];
         }
         
-        EnableSeekerView(nextSeeker);
         EnableSeekerView(currentSeekerView, false);
+        EnableSeekerView(nextSeeker);
         waypointCamera.enabled = false;
         navmeshCamera.enabled = false;
         

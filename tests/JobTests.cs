@@ -23,6 +23,52 @@ public class JobTests {
         }
     }
 
+    static Camera ViewOf(PathSeekerElrovia seeker) {
+        return (Camera)seeker.GetComponentInChildren(typeof(Camera));
+    }
+
+    // Job 3: in auto mode one bot appears per autoSpawnDelay at an auto destination in world space, maxBots in all.
+    [Fact]
+    public void AutoSpawnMakesMaxBotsOnePerDelayAtAutoDestinations() {
+        PathControlElrovia control = Scene(true);
+        control.transform.position = new Vector3(1, 0, -1);
+        Dictionary<PathSeekerElrovia, float> spawned = new Dictionary<PathSeekerElrovia, float>();
+        Run((control.maxBots + 2) * control.autoSpawnDelay, () => {
+            foreach (PathSeekerElrovia bot in Program.Seekers().Where(b => !spawned.ContainsKey(b))) {
+                spawned[bot] = Time.time;
+                System.Collections.ArrayList local = (System.Collections.ArrayList)typeof(PathControlElrovia)
+                    .GetField("autodestinations", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(control);
+                Assert.Contains(bot.transform.position.ToString(), local.Cast<Vector3>().Select(p => control.transform.TransformPoint(p).ToString()));
+            }
+        });
+        Assert.Equal(control.maxBots, spawned.Count);
+        float[] times = spawned.Values.ToArray();
+        for (int i = 1; i < times.Length; i++) Assert.Equal(control.autoSpawnDelay, times[i] - times[i - 1], 1);
+    }
+
+    // Job 6: the view goes through the seekers in turn and wraps round, with both area cameras off.
+    [Fact]
+    public void NextSeekerViewCyclesThroughTheSeekers() {
+        PathControlElrovia control = Scene(false);
+        Run(0.1f);
+        List<PathSeekerElrovia> seekers = Program.Seekers();
+        foreach (int viewed in new[] { 0, 1, 0 }) {
+            control.NextSeekerView();
+            Assert.Equal(seekers.Select((s, i) => i == viewed), seekers.Select(s => ViewOf(s).enabled));
+            Assert.False(control.navmeshCamera.enabled || control.waypointCamera.enabled);
+        }
+    }
+
+    [Fact]
+    public void NextSeekerViewTwiceWithOneSeekerKeepsItsView() {
+        PathControlElrovia control = Scene(false);
+        Object.Destroy(Program.Seekers()[1].gameObject);
+        Run(0.1f);
+        control.NextSeekerView();
+        control.NextSeekerView();
+        Assert.True(ViewOf(Program.Seekers()[0]).enabled);
+    }
+
     // Job 7: each seeker heads for the nodes of its first drawn route in turn and reaches the waypoint.
     [Fact]
     public void SeekersWalkTheirRouteNodeByNodeToTheWaypoint() {
