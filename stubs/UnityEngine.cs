@@ -79,7 +79,7 @@ namespace UnityEngine {
     public static class Random {
         internal static System.Random generator = new System.Random();
         // The maximum is excluded.
-        public static int Range(int min, int max) { return min < max ? generator.Next(min, max) : min; }
+        public static int Range(int min, int max) { return generator.Next(min, max); }
     }
 
     public static class Time {
@@ -178,20 +178,19 @@ namespace UnityEngine {
             return Engine.objects.Where(o => o.transform.parent == transform).ToList();
         }
 
-        public T AddComponent<T>() where T : Component, new() {
-            foreach (RequireComponent r in typeof(T).GetCustomAttributes(typeof(RequireComponent), true)) {
-                if (GetComponent(r.type) == null) AddRequired(r.type);
-            }
-            T c = new T();
-            c.gameObject = this;
-            components.Add(c);
-            return c;
+        // Adds first what RequireComponent asks for.
+        public T AddComponent<T>() where T : Component {
+            return (T)AddComponent(typeof(T));
         }
 
-        void AddRequired(Type type) {
+        Component AddComponent(Type type) {
+            foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true)) {
+                if (GetComponent(r.type) == null) AddComponent(r.type);
+            }
             Component c = (Component)Activator.CreateInstance(type);
             c.gameObject = this;
             components.Add(c);
+            return c;
         }
 
         public Component GetComponent(Type type) {
