@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using PathLibrary;
 using UnityEngine;
 using Xunit;
 
@@ -23,6 +24,43 @@ public class JobTests {
         }
     }
 
+    // Job 1: without a seeker type the controller logs and leaves; with one it is Instance.
+    [Fact]
+    public void StartUpNeedsASeekerTypeAndMakesTheControllerInstance() {
+        PathControlElrovia control = Scene(false);
+        control.seekerType = null;
+        Run(0.1f);
+        Assert.Contains("Error: No seeker type given", log.ToString());
+        Assert.DoesNotContain(Engine.Draws, d => d.StartsWith("Texture"));
+        control = Scene(false);
+        Run(0.1f);
+        Assert.Same(control, PathControlElrovia.Instance);
+    }
+
+    // Job 2: opaque and centred for 4 s, fading for about 1 s, then gone.
+    [Fact]
+    public void SplashIsOpaqueThenFadesThenGoes() {
+        PathControlElrovia control = Scene(false);
+        Texture2D splash = control.licenseSplash;
+        Run(2);
+        Assert.Equal(new[] {
+            "Texture background " + new Rect(0, 0, Screen.width, Screen.height) + " alpha 1",
+            "Texture license splash " + new Rect((Screen.width - splash.width) / 2f, (Screen.height - splash.height) / 2f, splash.width, splash.height) + " alpha 1"
+        }, Engine.Draws.Where(d => d.StartsWith("Texture")));
+        Run(2.5f);
+        float alpha = float.Parse(Engine.Draws.First(d => d.StartsWith("Texture")).Split(' ').Last(), System.Globalization.CultureInfo.InvariantCulture);
+        Assert.InRange(alpha, 0.01f, 0.99f);
+        Run(0.7f);
+        Assert.DoesNotContain(Engine.Draws, d => d.StartsWith("Texture"));
+    }
+
+    // The nine auto destinations in world space, as the controller holds them after Awake.
+    static List<Vector3> AutoDestinations(PathControlElrovia control) {
+        System.Collections.ArrayList local = (System.Collections.ArrayList)typeof(PathControlElrovia)
+            .GetField("autodestinations", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(control);
+        return local.Cast<Vector3>().Select(p => control.transform.TransformPoint(p)).ToList();
+    }
+
     static Camera ViewOf(PathSeekerElrovia seeker) {
         return (Camera)seeker.GetComponentInChildren(typeof(Camera));
     }
@@ -36,14 +74,38 @@ public class JobTests {
         Run((control.maxBots + 2) * control.autoSpawnDelay, () => {
             foreach (PathSeekerElrovia bot in Program.Seekers().Where(b => !spawned.ContainsKey(b))) {
                 spawned[bot] = Time.time;
-                System.Collections.ArrayList local = (System.Collections.ArrayList)typeof(PathControlElrovia)
-                    .GetField("autodestinations", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(control);
-                Assert.Contains(bot.transform.position.ToString(), local.Cast<Vector3>().Select(p => control.transform.TransformPoint(p).ToString()));
+                Assert.Contains(bot.transform.position.ToString(), AutoDestinations(control).Select(p => p.ToString()));
             }
         });
         Assert.Equal(control.maxBots, spawned.Count);
         float[] times = spawned.Values.ToArray();
         for (int i = 1; i < times.Length; i++) Assert.Equal(control.autoSpawnDelay, times[i] - times[i - 1], 1);
+    }
+
+    // Job 4: every pair of seekers ignores collisions; a killed seeker leaves the registry and the scene.
+    [Fact]
+    public void SeekersRegisterIgnoringEachOtherAndLeaveWhenKilled() {
+        PathControlElrovia control = Scene(false);
+        Run(0.1f);
+        List<PathSeekerElrovia> seekers = Program.Seekers();
+        Assert.True(Physics.GetIgnoreCollision(seekers[0].collider, seekers[1].collider));
+        seekers[0].Kill();
+        Assert.DoesNotContain(seekers[0].gameObject, Engine.Objects);
+        control.NextSeekerView();
+        Assert.True(ViewOf(seekers[1]).enabled);
+    }
+
+    // Job 5: ToggleArea swaps the area cameras and ends the seeker view.
+    [Fact]
+    public void ToggleAreaSwapsAreaCamerasAndEndsTheSeekerView() {
+        PathControlElrovia control = Scene(false);
+        Run(0.1f);
+        control.ToggleArea();
+        Assert.True(control.waypointCamera.enabled && !control.navmeshCamera.enabled);
+        control.NextSeekerView();
+        control.ToggleArea();
+        Assert.True(control.navmeshCamera.enabled && !control.waypointCamera.enabled);
+        Assert.False(ViewOf(Program.Seekers()[0]).enabled);
     }
 
     // Job 6: the view goes through the seekers in turn and wraps round, with both area cameras off.
@@ -85,6 +147,7 @@ public class JobTests {
                 string line = Engine.Draws.FirstOrDefault(d => d.StartsWith(from) && d.EndsWith(magenta));
                 string node = line == null ? null : line.Substring(from.Length, line.Length - from.Length - magenta.Length);
                 if (node != null && (headedFor[s].Count == 0 || headedFor[s].Last() != node)) headedFor[s].Add(node);
+                if (node != null && Time.time > 1) Assert.Equal(1f, s.animation["walk"].weight);
                 nearest[s] = System.Math.Min(nearest[s], (waypoint - s.transform.position).magnitude);
             }
         });
@@ -95,5 +158,92 @@ public class JobTests {
             }
             Assert.True(nearest[s] < s.arrivalRadius);
         }
+    }
+
+    // Once a bot has reached the waypoint in auto mode, a route to an auto destination is drawn.
+    [Fact]
+    public void BotsHeadOnFromTheWaypointToAutoDestinations() {
+        PathControlElrovia control = Scene(true);
+        bool arrived = false, headedOn = false;
+        Run(60, () => {
+            headedOn |= arrived && Engine.Draws.Any(d => AutoDestinations(control).Any(p => d.EndsWith(" -> " + p + " " + Color.blue)));
+            arrived |= Program.Seekers().Any(s => (control.GetWaypointPosition() - s.transform.position).magnitude < s.arrivalRadius);
+        });
+        Assert.True(headedOn);
+    }
+
+    // Job 8: with the waypoint in a node no connection reaches, the search fails and the seekers stay.
+    [Fact]
+    public void UnreachableWaypointFailsTheSearch() {
+        PathControlElrovia control = Scene(false);
+        Vector3 island = new Vector3(25, 0, 5);
+        Control.Instance.GetNetwork(control.toggleNetworkName).AddNode("island", island, 3);
+        control.waypointToFollow.transform.position = island;
+        List<Vector3> start = Program.Seekers().Select(s => s.transform.position).ToList();
+        Run(1);
+        Assert.Contains("Error: Search failed", log.ToString());
+        Assert.Equal(start, Program.Seekers().Select(s => s.transform.position));
+    }
+
+    [Fact]
+    public void CallbacksFromAnotherSeekerAreIgnored() {
+        Scene(false);
+        Run(1);
+        PathSeekerElrovia walker = Program.Seekers()[0];
+        List<string> route = Engine.Draws.Where(d => d.EndsWith(" " + Color.white)).ToList();
+        Seeker other = new Seeker(walker.transform.position, Vector3.zero, 0.01f, walker.radius, null, null, false, null);
+        walker.OnSearchCompleted(other);
+        walker.OnSearchFailed(other);
+        walker.OnSeekerInvalidated(other);
+        Engine.Step(1f / 30);
+        Assert.Equal(3, log.ToString().Split("Not my seeker!").Length - 1);
+        Assert.Equal(route, Engine.Draws.Where(d => d.EndsWith(" " + Color.white)));
+    }
+
+    // Job 9: a shorter connection added while the seekers walk is taken at once.
+    [Fact]
+    public void NewConnectionInvalidatesTheRoute() {
+        PathControlElrovia control = Scene(false);
+        Run(1);
+        NetworkAsset network = Control.Instance.GetNetwork(control.toggleNetworkName);
+        NetworkNodeAsset next = network.GetNode("n10"), last = network.GetNode("n32");
+        string shortcut = "Line " + next.AbsolutePosition + " -> " + last.AbsolutePosition + " " + Color.white;
+        Assert.DoesNotContain(shortcut, Engine.Draws);
+        network.Connect(next, last, 2);
+        Engine.Step(1f / 30);
+        Assert.Contains(shortcut, Engine.Draws);
+    }
+
+    // Job 10: a seeker off the floor falls; below y = -20 it leaves, and its view goes back to the navmesh camera.
+    [Fact]
+    public void FallenSeekerIsRemoved() {
+        PathControlElrovia control = Scene(false);
+        PathSeekerElrovia faller = Program.Seekers()[0];
+        faller.transform.position = new Vector3(-30, 0, 0);
+        Run(0.1f);
+        control.NextSeekerView();
+        while (faller.transform.position.y > -19) Run(0.1f);
+        Assert.Contains(faller.gameObject, Engine.Objects);
+        Run(1);
+        Assert.DoesNotContain(faller.gameObject, Engine.Objects);
+        Assert.True(control.navmeshCamera.enabled);
+        Assert.Single(Program.Seekers());
+    }
+
+    // Job 11: a red wire sphere of the seeker's radius where it stands.
+    [Fact]
+    public void GizmoIsARedWireSphereOfTheRadius() {
+        Scene(false);
+        Run(0.1f);
+        foreach (PathSeekerElrovia s in Program.Seekers()) {
+            Assert.Contains(System.FormattableString.Invariant($"WireSphere {s.transform.position} radius {s.radius} {Color.red}"), Engine.Draws);
+        }
+    }
+
+    // Job 12: caption and value on one line.
+    [Fact]
+    public void PropertyLabelDrawsCaptionAndValueOnOneLine() {
+        Scene(false).PropertyLabel("Bots", 3);
+        Assert.Equal("Label Bots | 3", Engine.Draws.Last());
     }
 }
