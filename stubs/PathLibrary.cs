@@ -142,7 +142,9 @@ namespace PathLibrary {
         internal Dictionary<string, NetworkAsset> networks = new Dictionary<string, NetworkAsset>();
         // Seekers that hold a solution and are not killed.
         internal List<Seeker> solved = new List<Seeker>();
-        Dictionary<string, Tuple<float, List<ConnectionAsset>>> cache = new Dictionary<string, Tuple<float, List<ConnectionAsset>>>();
+        // Found routes by start, end, radius and tags, with the time each expires.
+        Dictionary<Tuple<NetworkNodeAsset, NetworkNodeAsset, float, string>, Tuple<float, List<ConnectionAsset>>> cache =
+            new Dictionary<Tuple<NetworkNodeAsset, NetworkNodeAsset, float, string>, Tuple<float, List<ConnectionAsset>>>();
 
         // A new scene starts with no networks, seekers or cache.
         public static void Reset() {
@@ -158,8 +160,8 @@ namespace PathLibrary {
         // Searches at once and tells the seeker's monitors.
         public void StartSeeker(Seeker seeker) {
             seeker.Seeking = true;
-            string key = string.Join("|", seeker.Start.GetHashCode(), seeker.End.GetHashCode(), seeker.radius,
-                                     string.Join(",", seeker.requiredTags), string.Join(",", seeker.excludedTags));
+            var key = Tuple.Create(seeker.Start, seeker.End, seeker.radius,
+                                   string.Join(",", seeker.requiredTags) + "|" + string.Join(",", seeker.excludedTags));
             Tuple<float, List<ConnectionAsset>> hit;
             List<ConnectionAsset> route;
             if (seeker.CacheLifespan > 0 && cache.TryGetValue(key, out hit) && hit.Item1 > Time.time) {
