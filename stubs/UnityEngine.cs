@@ -311,15 +311,15 @@ namespace UnityEngine {
             else this.force += force;
         }
 
-        internal void Move(float dt) {
+        // floors: the boxes on objects with no rigidbody.
+        internal void Move(float dt, List<BoxCollider> floors) {
             velocity += force / mass * dt;
             force = Vector3.zero;
             if (useGravity) velocity.y -= 9.81f * dt;
             Vector3 before = position;
             position += velocity * dt;
             // A body that was above a box's top and is over it lands on that top.
-            foreach (BoxCollider box in Engine.Live().OfType<BoxCollider>()) {
-                if (box.rigidbody != null) continue;
+            foreach (BoxCollider box in floors) {
                 Vector3 min = box.transform.position + box.center - box.size / 2;
                 Vector3 max = min + box.size;
                 if (before.y >= max.y && position.y < max.y && position.x >= min.x && position.x <= max.x
@@ -431,7 +431,8 @@ namespace UnityEngine {
             while (physicsClock + fixedDeltaTime <= clock + 1e-6) {
                 physicsClock += fixedDeltaTime;
                 SendAll("FixedUpdate");
-                foreach (Rigidbody body in Live().OfType<Rigidbody>()) body.Move(fixedDeltaTime);
+                List<BoxCollider> floors = Live().OfType<BoxCollider>().Where(box => box.rigidbody == null).ToList();
+                foreach (Rigidbody body in Live().OfType<Rigidbody>()) body.Move(fixedDeltaTime, floors);
             }
             SendAll("Update");
             foreach (Coroutine co in coroutines.ToList()) {
