@@ -164,9 +164,11 @@ public class JobTests {
     [Fact]
     public void BotsHeadOnFromTheWaypointToAutoDestinations() {
         PathControlElrovia control = Scene(true);
+        Run(0.1f);
+        List<string> toAutoDestinations = AutoDestinations(control).Select(p => " -> " + p + " " + Color.blue).ToList();
         bool arrived = false, headedOn = false;
         Run(60, () => {
-            headedOn |= arrived && Engine.Draws.Any(d => AutoDestinations(control).Any(p => d.EndsWith(" -> " + p + " " + Color.blue)));
+            headedOn |= arrived && Engine.Draws.Any(d => toAutoDestinations.Any(d.EndsWith));
             arrived |= Program.Seekers().Any(s => (control.GetWaypointPosition() - s.transform.position).magnitude < s.arrivalRadius);
         });
         Assert.True(headedOn);
