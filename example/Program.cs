@@ -10,7 +10,7 @@ public static class Program {
         BuildScene(args.Contains("auto"));
         for (int frame = 1; frame <= 60 * 30; frame++) {
             Engine.Step(1f / 30);
-            if (frame % 30 != 0) continue;
+            if (frame % 30 != 15) continue; // mid-second, so that the splash is seen fading at 4.5 s
             IEnumerable<string> gui = Engine.Draws.Where(d => d.StartsWith("Texture") || d.StartsWith("Label"));
             IEnumerable<string> cameras = Engine.Objects.Where(o => o.GetComponent<Camera>() != null && o.GetComponent<Camera>().enabled).Select(o => o.name);
             IEnumerable<string> seekers = Seekers().Select(s => s.transform.position + " walk " + s.animation["walk"].weight.ToString("F2"));
