@@ -362,7 +362,7 @@ public class PathSeekerElrovia : MonoBehaviour , ISearchMonitor {
     // Go to a destination.
 
     public void GoTo (Vector3 destination) {
-        GoTo(destination, true);;
+        GoTo(destination, true);
     }
     
     public void GoTo (Vector3 destination, bool doCache) {
