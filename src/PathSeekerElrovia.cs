@@ -135,36 +135,36 @@ public class PathSeekerElrovia : MonoBehaviour , ISearchMonitor {
 
             // After OnSearchCompleted prepends its connection, path[0].To is the first node of the
             // found route.
-            ConnectionAsset a = (ConnectionAsset)path[0];
-            ConnectionAsset b = (ConnectionAsset)path[path.Count - 1];
+            ConnectionAsset next = (ConnectionAsset)path[0];
+            ConnectionAsset last = (ConnectionAsset)path[path.Count - 1];
 
             // DEBUG OUTPUT
 
-            Debug.DrawLine(this.transform.position, a.To.AbsolutePosition, Color.magenta);
+            Debug.DrawLine(this.transform.position, next.To.AbsolutePosition, Color.magenta);
             for (int i = 1; i < path.Count; i++) {
 
-                ConnectionAsset node_ = (ConnectionAsset)path[i];
-                Debug.DrawLine(node_.From.AbsolutePosition, node_.To.AbsolutePosition, Color.white);
+                ConnectionAsset connection = (ConnectionAsset)path[i];
+                Debug.DrawLine(connection.From.AbsolutePosition, connection.To.AbsolutePosition, Color.white);
             }
-            Debug.DrawLine(b.To.AbsolutePosition, destination, Color.blue);
+            Debug.DrawLine(last.To.AbsolutePosition, destination, Color.blue);
 
             // An angle under 90 degrees means the node is in front of the seeker.
-            if (Vector3.Angle(this.transform.forward, a.To.AbsolutePosition - this.transform.position) < 90) {
+            if (Vector3.Angle(this.transform.forward, next.To.AbsolutePosition - this.transform.position) < 90) {
                 // Projecting onto forward keeps the node's depth but straightens the heading. With
                 // forward (0,0,1) and the node at offset (3,0,4), the ahead position is 4 units
                 // straight ahead.
-                aheadPosition = this.transform.position + Vector3.Project(a.To.AbsolutePosition - this.transform.position, this.transform.forward * (a.To.AbsolutePosition - this.transform.position).magnitude);
+                aheadPosition = this.transform.position + Vector3.Project(next.To.AbsolutePosition - this.transform.position, this.transform.forward * (next.To.AbsolutePosition - this.transform.position).magnitude);
         
                 // If the ahead position is outside the next node, use the nearest point in or on the node instead,
                 // which gets the seeker back on the path.
 
-                if (!a.To.ContainsPoint(aheadPosition)) {
-                    aheadPosition = a.To.GetNearestPoint(this.transform.position, radius);
+                if (!next.To.ContainsPoint(aheadPosition)) {
+                    aheadPosition = next.To.GetNearestPoint(this.transform.position, radius);
                 }
             } else {
                 // The node is beside or behind the seeker, so it steers straight at the node's
                 // nearest point.
-                aheadPosition = a.To.GetNearestPoint(this.transform.position, radius);
+                aheadPosition = next.To.GetNearestPoint(this.transform.position, radius);
             }
         } else {
             // Head towards the destination, since we don't have a waypoint path.
@@ -247,12 +247,12 @@ public class PathSeekerElrovia : MonoBehaviour , ISearchMonitor {
                 // The next node is consumed once its nearest point is within radius +
                 // arrivalRadius. With the defaults that is 0.92 + 0.98 = 1.9 units. At most one
                 // node is consumed per physics step.
-                Vector3 temp = ((ConnectionAsset)path[0]).To.GetNearestPoint(this.transform.position, radius) - this.transform.position;
+                Vector3 toNextNode = ((ConnectionAsset)path[0]).To.GetNearestPoint(this.transform.position, radius) - this.transform.position;
             
                 // Find the nearest point on (or in) the next node and see if it's within the combined radius. The arrivalRadius
                 // is the slack so that a seeker won't have to overlap perfectly to get to the next node.
 
-                if (temp.magnitude <= radius + arrivalRadius) {
+                if (toNextNode.magnitude <= radius + arrivalRadius) {
             
                     // Remove the node from the front of the path.
                     path.RemoveAt(0);
@@ -328,11 +328,11 @@ public class PathSeekerElrovia : MonoBehaviour , ISearchMonitor {
             timeAtDestination = 0;
         }
         
-        string root="(Start)";
+        string route="(Start)";
         foreach (ConnectionAsset connection in path)
-            root += " -> " + connection.To;
+            route += " -> " + connection.To;
 
-        root += " -> (End)";
+        route += " -> (End)";
     }
 
     public void OnSearchFailed(Seeker seeker) {     
