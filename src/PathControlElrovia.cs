@@ -274,10 +274,9 @@ public class PathControlElrovia : MonoBehaviour {
     }
     
     public void OnSplashGUI() {  
-            Color c = new Color(1, 1, 1, splashAlpha);
             // GUI.color tints every texture drawn after it. It is reset below so other GUI is not
             // faded.
-            GUI.color = c;
+            GUI.color = new Color(1, 1, 1, splashAlpha);
             
             // Background image. This is an extremely literal way of doing it, but this introduction is brief.
             Rect backgroundRect = new Rect(0, 0, Screen.width, Screen.height);

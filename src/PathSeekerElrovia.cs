@@ -192,9 +192,7 @@ public class PathSeekerElrovia : MonoBehaviour , ISearchMonitor {
 
         // Point the seeker towards where it needs to go.
 
-        Vector3 directionForLookAt = transform.position + lineOfSight;
-
-        this.transform.LookAt(directionForLookAt);
+        this.transform.LookAt(transform.position + lineOfSight);
 
         // Smoothed speed allows the animations to blend and the seeker to accelerate towards the walk speed.
         smoothedSpeed = Mathf.Lerp(smoothedSpeed, walkSpeed, Time.deltaTime * speedSmoothing);
@@ -232,10 +230,9 @@ public class PathSeekerElrovia : MonoBehaviour , ISearchMonitor {
 
         Vector3 velocity;
 
-        Vector3 pos = rigidbody.position;
         // A seeker that falls below y = -20 is removed. The return skips adding forces to the
         // destroyed object.
-        if (pos.y < (-20)) {
+        if (rigidbody.position.y < -20) {
             Kill();
             return;
         }
@@ -277,7 +274,7 @@ public class PathSeekerElrovia : MonoBehaviour , ISearchMonitor {
 
                 // VelocityChange ignores mass, so each step sets the horizontal velocity directly
                 // to the target.
-                Vector3 velocityChange = (velocity - rigidbody.velocity);
+                Vector3 velocityChange = velocity - rigidbody.velocity;
 
             
                 // We never want the seeker flying into the air, so make sure its y is set to 0.
