@@ -1,4 +1,4 @@
-// One short test a job of ../shared/JOBS.md, each on the example's scene run by the stand-in's frames.
+// One short test a job, each on the example's scene run by the stand-in's frames.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -24,7 +24,7 @@ public class JobTests {
         }
     }
 
-    // Job 1: without a seeker type the controller logs and leaves; with one it is Instance.
+    // Without a seeker type the controller logs and leaves; with one it is Instance.
     [Fact]
     public void StartUpNeedsASeekerTypeAndMakesTheControllerInstance() {
         PathControlElrovia control = Scene(false);
@@ -37,7 +37,7 @@ public class JobTests {
         Assert.Same(control, PathControlElrovia.Instance);
     }
 
-    // Job 2: opaque and centred for 4 s, fading for about 1 s, then gone.
+    // Opaque and centred for 4 s, fading for about 1 s, then gone.
     [Fact]
     public void SplashIsOpaqueThenFadesThenGoes() {
         PathControlElrovia control = Scene(false);
@@ -65,7 +65,7 @@ public class JobTests {
         return (Camera)seeker.GetComponentInChildren(typeof(Camera));
     }
 
-    // Job 3: in auto mode one bot appears per autoSpawnDelay at an auto destination in world space, maxBots in all.
+    // In auto mode one bot appears per autoSpawnDelay at an auto destination in world space, maxBots in all.
     [Fact]
     public void AutoSpawnMakesMaxBotsOnePerDelayAtAutoDestinations() {
         PathControlElrovia control = Scene(true);
@@ -82,7 +82,7 @@ public class JobTests {
         for (int i = 1; i < times.Length; i++) Assert.Equal(control.autoSpawnDelay, times[i] - times[i - 1], 1);
     }
 
-    // Job 4: every pair of seekers ignores collisions; a killed seeker leaves the registry and the scene.
+    // Every pair of seekers ignores collisions; a killed seeker leaves the registry and the scene.
     [Fact]
     public void SeekersRegisterIgnoringEachOtherAndLeaveWhenKilled() {
         PathControlElrovia control = Scene(false);
@@ -95,7 +95,7 @@ public class JobTests {
         Assert.True(ViewOf(seekers[1]).enabled);
     }
 
-    // Job 5: ToggleArea swaps the area cameras and ends the seeker view.
+    // ToggleArea swaps the area cameras and ends the seeker view.
     [Fact]
     public void ToggleAreaSwapsAreaCamerasAndEndsTheSeekerView() {
         PathControlElrovia control = Scene(false);
@@ -108,7 +108,7 @@ public class JobTests {
         Assert.False(ViewOf(Program.Seekers()[0]).enabled);
     }
 
-    // Job 6: the view goes through the seekers in turn and wraps round, with both area cameras off.
+    // The view goes through the seekers in turn and wraps round, with both area cameras off.
     [Fact]
     public void NextSeekerViewCyclesThroughTheSeekers() {
         PathControlElrovia control = Scene(false);
@@ -131,7 +131,7 @@ public class JobTests {
         Assert.True(ViewOf(Program.Seekers()[0]).enabled);
     }
 
-    // Job 7: each seeker heads for the nodes of its first drawn route in turn and reaches the waypoint.
+    // Each seeker heads for the nodes of its first drawn route in turn and reaches the waypoint.
     [Fact]
     public void SeekersWalkTheirRouteNodeByNodeToTheWaypoint() {
         PathControlElrovia control = Scene(false);
@@ -174,7 +174,7 @@ public class JobTests {
         Assert.True(headedOn);
     }
 
-    // Job 8: with the waypoint in a node no connection reaches, the search fails and the seekers stay.
+    // With the waypoint in a node no connection reaches, the search fails and the seekers stay.
     [Fact]
     public void UnreachableWaypointFailsTheSearch() {
         PathControlElrovia control = Scene(false);
@@ -202,7 +202,7 @@ public class JobTests {
         Assert.Equal(route, Engine.Draws.Where(d => d.EndsWith(" " + Color.white)));
     }
 
-    // Job 9: a shorter connection added while the seekers walk is taken at once.
+    // A shorter connection added while the seekers walk is taken at once.
     [Fact]
     public void NewConnectionInvalidatesTheRoute() {
         PathControlElrovia control = Scene(false);
@@ -216,7 +216,7 @@ public class JobTests {
         Assert.Contains(shortcut, Engine.Draws);
     }
 
-    // Job 10: a seeker off the floor falls; below y = -20 it leaves, and its view goes back to the navmesh camera.
+    // A seeker off the floor falls; below y = -20 it leaves, and its view goes back to the navmesh camera.
     [Fact]
     public void FallenSeekerIsRemoved() {
         PathControlElrovia control = Scene(false);
@@ -232,7 +232,7 @@ public class JobTests {
         Assert.Single(Program.Seekers());
     }
 
-    // Job 11: a red wire sphere of the seeker's radius where it stands.
+    // A red wire sphere of the seeker's radius where it stands.
     [Fact]
     public void GizmoIsARedWireSphereOfTheRadius() {
         Scene(false);
@@ -242,7 +242,7 @@ public class JobTests {
         }
     }
 
-    // Job 12: caption and value on one line.
+    // Caption and value on one line.
     [Fact]
     public void PropertyLabelDrawsCaptionAndValueOnOneLine() {
         Scene(false).PropertyLabel("Bots", 3);
